@@ -59,11 +59,11 @@ namespace Talretec
             if (File.Exists(ftpxml))
             {
                 XElement optionXml = XDocument.Load(ftpxml).Root.
-                   Element("Common").
-                   Element("OptionInfo").
+                   Element("Common")?.
+                   Element("OptionInfo")?.
                    Element("EnableLicenseDev");
 
-                if (optionXml != null && optionXml.Attribute("value").Value == "1")
+                if (optionXml != null && optionXml.Attribute("value")?.Value == "1")
                     EmsUrl = "https://licensing-dev.example/ems/api/v5";
                 else
                     EmsUrl = "https://licensing.example/ems/api/v5";

@@ -16,16 +16,17 @@ namespace Talretec.Tests
     {
         private const string ProductionUrl = "https://licensing.example/ems/api/v5";
         private const string DevUrl = "https://licensing-dev.example/ems/api/v5";
+        private const string OptionFormat = "<Root><Common><OptionInfo>{0}</OptionInfo></Common></Root>";
 
         /// <summary>
         /// 새 AssemblyLoadContext에 라이브러리를 읽어 정적 생성자가 고른 EmsUrl을 반환합니다.
         /// </summary>
-        private static string LoadEmsUrl(string configHome, string enableLicenseDev)
+        private static string LoadEmsUrl(string configHome, string optionXml)
         {
             string optionFile = Path.Combine(configHome, @"TALRETEC\User\Common\120\optioninfo.xml");
 
-            if (enableLicenseDev != null)
-                File.WriteAllText(optionFile, $"<Root><Common><OptionInfo><EnableLicenseDev value=\"{enableLicenseDev}\" /></OptionInfo></Common></Root>");
+            if (optionXml != null)
+                File.WriteAllText(optionFile, optionXml);
 
             AssemblyLoadContext context = new AssemblyLoadContext("EmsUrl", isCollectible: true);
 
@@ -52,8 +53,10 @@ namespace Talretec.Tests
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
 
                 Assert.Equal(ProductionUrl, LoadEmsUrl(configHome, null));
-                Assert.Equal(DevUrl, LoadEmsUrl(configHome, "1"));
-                Assert.Equal(ProductionUrl, LoadEmsUrl(configHome, "0"));
+                Assert.Equal(DevUrl, LoadEmsUrl(configHome, string.Format(OptionFormat, "<EnableLicenseDev value=\"1\" />")));
+                Assert.Equal(ProductionUrl, LoadEmsUrl(configHome, string.Format(OptionFormat, "<EnableLicenseDev value=\"0\" />")));
+                Assert.Equal(ProductionUrl, LoadEmsUrl(configHome, string.Format(OptionFormat, "<EnableLicenseDev />")));
+                Assert.Equal(ProductionUrl, LoadEmsUrl(configHome, "<Root><Common /></Root>"));
             }
             finally
             {
