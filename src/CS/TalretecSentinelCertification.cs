@@ -4,18 +4,13 @@ using RestSharp;
 using RestSharp.Authenticators;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using ContentType = System.Net.Mime.ContentType;
-using Convert = System.Convert;
-using Encoding = System.Text.Encoding;
-using File = System.IO.File;
-using Path = System.IO.Path;
-using Task = System.Threading.Tasks.Task;
 
 namespace Talretec
 {
