@@ -48,17 +48,17 @@ namespace Talretec
         /// </summary>
         static TalretecSentinelCertification()
         {
-            string ftpxml = Path.Combine(Environment.GetFolderPath
+            string optionXmlFilePath = Path.Combine(Environment.GetFolderPath
                 (Environment.SpecialFolder.ApplicationData), RelativeXmlFilePath);
 
-            if (File.Exists(ftpxml))
+            if (File.Exists(optionXmlFilePath))
             {
-                XElement optionXml = XDocument.Load(ftpxml).Root.
+                XElement enableLicenseDev = XDocument.Load(optionXmlFilePath).Root.
                    Element("Common")?.
                    Element("OptionInfo")?.
                    Element("EnableLicenseDev");
 
-                if (optionXml != null && optionXml.Attribute("value")?.Value == "1")
+                if (enableLicenseDev != null && enableLicenseDev.Attribute("value")?.Value == "1")
                     EmsUrl = "https://licensing-dev.example/ems/api/v5";
                 else
                     EmsUrl = "https://licensing.example/ems/api/v5";
