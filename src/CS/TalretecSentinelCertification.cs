@@ -76,7 +76,7 @@ namespace Talretec
         {
             Int32 result = TalretecInitLicense();
 
-            if (result != 0 && result != 510009)
+            if (result != 0 && result != (Int32)sntl_persistence_status_codes.SNTL_PERSISTENCE_FILE_INFO_EXISTS)
                 throw new InvalidOperationException($"Security area initialization failed. Failure code: {result}");
         }
 
