@@ -315,7 +315,7 @@ namespace Talretec
 
             RestResponse response = client.Execute(request);
 
-            return response.IsSuccessStatusCode ? true : false;
+            return response.IsSuccessStatusCode;
         }
 
         /// <summary>
